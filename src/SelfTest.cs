@@ -22,7 +22,7 @@ internal static class SelfTest
         void Line(string l) => sb.AppendLine(l);
         try
         {
-            Line($"ColorTuner {AppInfo.Version} self-test  {DateTime.Now:u}");
+            Line($"ColorTuner {AppConfig.Version} self-test  {DateTime.Now:u}");
             Line($"Windows build: {Win32.WindowsBuild}");
             foreach (var d in Win32.GetActiveDisplays()) Line($"Display: {d.DeviceName}  {d.AdapterName}  primary={d.IsPrimary}");
 
@@ -30,7 +30,7 @@ internal static class SelfTest
             engine.Init(EngineMode.Auto);
             Line($"Backend: {engine.BackendLabel}  GPU: {engine.GpuName}  vibrance at start: {engine.CurrentVibranceAtStart}");
 
-            if (write && engine.Backend is not EngineBackend.None)
+            if (write && engine.Backend is not Backend.None)
             {
                 int cur = engine.CurrentVibranceAtStart;
                 // Picks a target that differs from the current value, so the read-back proves the
@@ -76,7 +76,7 @@ internal static class SelfTest
                 // lower-cased with spaces instead of dashes.
                 if (ShareCode.TryDecode(code, out var back) && back.SameAs(s) && ShareCode.TryDecode(code.ToLowerInvariant().Replace("-", " "), out _)) rt++;
             }
-            Line($"Share codes round-trip: {rt}/2000; Ryfe preset code {ShareCode.Encode(Preset.Ryfe.Settings)}");
+            Line($"Share codes round-trip: {rt}/2000; Solbenor preset code {ShareCode.Encode(Preset.Solbenor.Settings)}");
             Line($"Bad code rejected: {!ShareCode.TryDecode("CT-AAAA-BBBB-CCCC", out _)}");
 
             // Codes with Shadow boost: round-trip, length, and whether a single wrong character is caught.
@@ -102,7 +102,7 @@ internal static class SelfTest
                 // A typo counts as caught if decoding fails or yields different settings.
                 if (!ShareCode.TryDecode(new string(chars), out var bad) || !bad.SameAs(s)) caught++;
             }
-            var plain = Preset.Ryfe.Settings.Clone();
+            var plain = Preset.Solbenor.Settings.Clone();
             Line($"Shadow boost codes round-trip: {rt2}/3000, 13-char format: {fmtOk}/3000, one-typo codes caught: {caught}/{tried}");
             Line($"Codes without Shadow boost stay v2: {ShareCode.Encode(plain).Length == 17}; Cop Spotter (shadow 35) code {ShareCode.Encode(Preset.CopSpotter.Settings)}");
 
@@ -121,7 +121,7 @@ internal static class SelfTest
             Line($"Shadow boost 100 lifts 5% -> {flat[13] / 655.35:0}%, 10% -> {flat[26] / 655.35:0}%, 20% -> {flat[51] / 655.35:0}%, 50% -> {flat[128] / 655.35:0}%, 90% -> {flat[230] / 655.35:0}%, black stays {flat[0]}");
 
             Line($"Machine id: {MachineId.Compute()} (stable: {MachineId.Compute() == MachineId.Compute()})");
-            Line($"Website: {AppConfig.Website}  public key set: {!string.IsNullOrEmpty(AppConfig.PublicKey)}");
+            Line($"Website: {AppConfig.Website}  public key set: {!string.IsNullOrEmpty(AppConfig.PublicKeyX)}");
         }
         catch (Exception ex) { Line("FAILED: " + ex); }
         // Creates the folder first so writing the report cannot fail because it is missing; runs

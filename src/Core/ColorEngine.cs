@@ -190,3 +190,11 @@ namespace ColorTuner.Core
         }
     }
 }
+
+namespace ColorTuner.Core
+{
+    public enum Backend { None, Nvidia, Amd, Universal }
+
+    /// <summary>Auto comes first because a new AppSettings.Engine starts at 0.</summary>
+    public enum EngineMode { Auto, Driver, Universal }
+}
