@@ -10,5 +10,6 @@ internal static class Program
     private static void Main(string[] args)
     {
         if (args.Contains("--selftest")) { SelfTest.Run(args); return; }
+        App.Run(args);
     }
 }
