@@ -189,10 +189,7 @@ namespace ColorTuner.Core
             Adl.Shutdown();
         }
     }
-}
 
-namespace ColorTuner.Core
-{
     public enum Backend { None, Nvidia, Amd, Universal }
 
     /// <summary>Auto comes first because a new AppSettings.Engine starts at 0.</summary>

@@ -5,8 +5,9 @@ using System.Text.RegularExpressions;
 namespace ColorTuner.Core
 {
     /// <summary>
-    /// Short codes that carry a look between people, e.g. "CT-4K7Q-M2XA-9TBC". The seven values are
-    /// packed as one mixed-radix number into base-32 symbols, followed by three check symbols.
+    /// Short codes that carry a look between people, e.g. "CT-1TT4-T2H0-70EQ" (the Solbenor preset).
+    /// The seven values are packed as one mixed-radix number into base-32 symbols, followed by
+    /// three check symbols.
     /// Codes without Shadow boost keep the older 12-symbol form, so codes made before it still
     /// decode; a shadow value makes the code one symbol longer.
     /// </summary>
