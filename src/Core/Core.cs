@@ -200,10 +200,16 @@ namespace ColorTuner.Core
                         // filled in, and out-of-range values are clamped, before anything reads
                         // them.
                         if (s.Profiles == null) s.Profiles = new List<Profile>();
+                        if (s.MyLooks == null) s.MyLooks = new List<SavedLook>();
                         foreach (var p in s.Profiles)
                         {
                             if (p.Settings == null) p.Settings = new ColorSettings();
                             p.Settings.Clamp();
+                        }
+                        foreach (var l in s.MyLooks)
+                        {
+                            if (l.Settings == null) l.Settings = new ColorSettings();
+                            l.Settings.Clamp();
                         }
                         // The getter is read only for its side effect of creating the Desktop
                         // profile.

@@ -69,11 +69,18 @@ namespace ColorTuner.Tests
         public void A_hand_edited_file_is_clamped_and_gets_its_Desktop_profile()
         {
             Directory.CreateDirectory(SettingsStore.Folder);
-            File.WriteAllText(SettingsFile, "{\"Profiles\":[{\"Name\":\"cs2\",\"Exe\":\"cs2\",\"Settings\":{\"Vibrance\":500}},{\"Name\":\"x\",\"Exe\":\"x\",\"Settings\":null}]}");
+            File.WriteAllText(SettingsFile, "{\"Profiles\":[{\"Name\":\"cs2\",\"Exe\":\"cs2\",\"Settings\":{\"Vibrance\":500}},{\"Name\":\"x\",\"Exe\":\"x\",\"Settings\":null}]," +
+                "\"MyLooks\":[{\"Name\":\"n\",\"Settings\":{\"Gamma\":999}},{\"Name\":\"m\",\"Settings\":null}]}");
             var s = SettingsStore.Load();
             Assert.True(s.Profiles[0].IsDesktop);
             Assert.Equal(100, s.Profiles[1].Settings.Vibrance);
             Assert.NotNull(s.Profiles[2].Settings);
+            // Saved looks come from the same file and get the same treatment.
+            Assert.Equal(200, s.MyLooks[0].Settings.Gamma);
+            Assert.NotNull(s.MyLooks[1].Settings);
+
+            File.WriteAllText(SettingsFile, "{\"MyLooks\":null}");
+            Assert.Empty(SettingsStore.Load().MyLooks);
         }
 
         [Fact]
